@@ -17,6 +17,8 @@ using EvteTo.Agent.ViewModels;
 using EvteTo.Agent.Views;
 using EvteTo.Models;
 
+[assembly: BootstrapperApplication(typeof(EvteTo.Agent.AgentBA))]
+
 namespace EvteTo.Agent
 {
     /// <summary>

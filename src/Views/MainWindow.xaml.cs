@@ -39,13 +39,23 @@ namespace EvteTo.Agent.Views
 
             deploymentButton = (AgentBA.InstallViewModel.Upgrade) ? Properties.Resources.Upgrade : Properties.Resources.Configure;
 
+            // The markup's StaticResource for the features' and kill switches' visibility.
+            this.Resources.Add("InvertBooleanToVisibilityConverter", new InvertBooleanToVisibilityConverter());
 
             InitializeComponent();
 
             // The view model is assigned after InitializeComponent, so the bindings in XAML
             // resolve against it once the controls exist.
             this.DataContext = AgentBA.InstallViewModel;
+            AgentBA.InstallViewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "AgentUIInstallState")
+                {
+                    Dispatcher.Invoke(ShowCurrentPage);
+                }
+            };
             InitializeUIControls();
+            ShowCurrentPage();
             this.Closed += MainWindow_Closed;
         }
 
@@ -88,6 +98,18 @@ namespace EvteTo.Agent.Views
                     BrokerUsername.Visibility = Visibility.Collapsed;
                     BrokerUsername_Default.Visibility = Visibility.Visible;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Shows the page named after AgentUIInstallState and hides the others.
+        /// </summary>
+        private void ShowCurrentPage()
+        {
+            foreach (InstallViewModel.UIInstallState page in Enum.GetValues(typeof(InstallViewModel.UIInstallState)))
+            {
+                ((UIElement)FindName("page_" + page)).Visibility =
+                    (page == AgentBA.InstallViewModel.AgentUIInstallState) ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
