@@ -94,9 +94,13 @@ namespace EvteTo.Models
             return Bootstrapper.Engine.StringVariables.Contains(name) ? Bootstrapper.Engine.StringVariables[name] : null;
         }
 
+        /// <summary>
+        /// A null value is set empty: the packages read both alike, and not every runtime can
+        /// marshal a null string to the engine.
+        /// </summary>
         public void SetBurnVariable(string name, string value)
         {
-            Bootstrapper.Engine.StringVariables[name] = value;
+            Bootstrapper.Engine.StringVariables[name] = value ?? String.Empty;
         }
 
         /// <summary>
