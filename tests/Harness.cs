@@ -10,6 +10,7 @@ using EvteTo.Agent.Utilities;
 using EvteTo.Agent.ViewModels;
 using EvteTo.Models;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Microsoft.Win32;
 
 namespace EvteTo.Agent.Tests
 {
@@ -85,6 +86,31 @@ namespace EvteTo.Agent.Tests
                 Model.PlanAction(Model.Bootstrapper.Command.Action);
             }
             return this;
+        }
+
+        /// <summary>
+        /// What WMI would answer for the machine's type (SystemUtil's VM_TYPE name); Mono has no WMI.
+        /// </summary>
+        public static void SetVMType(string vmType)
+        {
+            FieldInfo field = typeof(SystemUtil).GetField("_vmType", BindingFlags.Static | BindingFlags.NonPublic);
+            field.SetValue(null, Enum.Parse(field.FieldType, vmType));
+        }
+
+        public static string ReadLocalMachine(string key, string name)
+        {
+            using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(key))
+            {
+                return registryKey?.GetValue(name)?.ToString();
+            }
+        }
+
+        public static void WriteLocalMachine(string key, string name, object value)
+        {
+            using (RegistryKey registryKey = Registry.LocalMachine.CreateSubKey(key))
+            {
+                registryKey.SetValue(name, value);
+            }
         }
 
         /// <summary>A private method of AgentBA, such as GetExitCode.</summary>

@@ -257,12 +257,12 @@ namespace BurnStandIn
                 int packageStatus = PackageExitCodes.TryGetValue(package, out exitCode) ? HResultFromWin32(exitCode) : S_OK;
                 ApplyRestart packageRestart = RestartingPackages.Contains(package) ? ApplyRestart.RestartRequired : ApplyRestart.None;
                 cancelled |= Callbacks.OnExecutePackageComplete(package, packageStatus, packageRestart, 0) == Result.Cancel;
+                ExecutedPackages.Add(package);
                 if (packageStatus != S_OK)
                 {
                     status = packageStatus;
                     break;
                 }
-                ExecutedPackages.Add(package);
                 if (packageRestart == ApplyRestart.RestartRequired)
                 {
                     restart = packageRestart;
@@ -275,7 +275,7 @@ namespace BurnStandIn
 
             if (status != S_OK)
             {
-                // roll back what was done, in reverse
+                // roll back what was begun, the failed package too, in reverse
                 foreach (string package in Enumerable.Reverse(ExecutedPackages).ToList())
                 {
                     Callbacks.OnExecutePackageBegin(package, false);
