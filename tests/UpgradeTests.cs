@@ -26,6 +26,23 @@ namespace EvteTo.Agent.Tests
         }
 
         [Fact]
+        public void FailedUpgradeReinstallsThePreviousCore()
+        {
+            Harness run = new Harness(LaunchAction.Install, Display.None, "ADDLOCAL=Core");
+            run.Engine.RelatedBundles.Add(new RelatedBundle { Id = OlderBundle, Version = new Version(8, 10, 0, 100) });
+            run.Engine.PackageExitCodes["HAI_Core"] = 1603;
+
+            run.Start();
+
+            Assert.Contains(run.Engine.LogLines, line => line.StartsWith("Installing HAI_Core from ") && line.Contains("ADDLOCAL=ALL ARPSYSTEMCOMPONENT=1"));
+            // Windows Installer, here the stand-in with nothing installed, has no cached MSI to reinstall
+            Assert.Contains(run.Engine.LogLines, line => line.StartsWith("ERROR: failed to install HAI_Core"));
+            Assert.Equal(InstallViewModel.InstallState.Failed, Harness.ViewModel.State);
+            Assert.Equal(RequestState.Absent, run.Engine.PlannedRelatedBundles[OlderBundle]);
+            Assert.Single(run.Engine.RelatedBundles);
+        }
+
+        [Fact]
         public void NewerBundleIsRefusedAndSilentRunsCancelDetection()
         {
             foreach (Display display in new[] { Display.None, Display.Full })

@@ -7,7 +7,7 @@ namespace EvteTo.Agent.Utilities
     /// Writes to the Burn log. Lines logged before the engine is set are kept and written when it
     /// is set.
     /// </summary>
-    public class LogUtil
+    class LogUtil
     {
         private static readonly object logLock = new object();
         private static readonly List<string> pendingLines = new List<string>();
