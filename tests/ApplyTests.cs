@@ -49,6 +49,29 @@ namespace EvteTo.Agent.Tests
         }
 
         [Fact]
+        public void ClosingTheWindowDuringApplyEndsTheRunOnceRolledBack()
+        {
+            Harness run = new Harness(LaunchAction.Install, Display.Full, "").Start();
+            bool endedBeforeRollbackCompleted = true;
+            run.Ba.ExecutePackageBegin += (sender, e) =>
+            {
+                if (e.PackageId == "HAI_Core" && e.ShouldExecute)
+                {
+                    // MainWindow_Closed hands in the closed window, which Mono can't create
+                    Harness.ViewModel.CancelCommand.Execute(new object());
+                }
+            };
+            run.Ba.ExecuteComplete += (sender, e) => endedBeforeRollbackCompleted = Harness.RunEnded;
+
+            Harness.ViewModel.InstallCommand.Execute(null);
+
+            Assert.Empty(run.Engine.ExecutedPackages);
+            Assert.False(endedBeforeRollbackCompleted);
+            Assert.True(Harness.RunEnded);
+            Assert.Equal(ERROR_INSTALL_USEREXIT, run.Invoke<int>("GetExitCode"));
+        }
+
+        [Fact]
         public void CancelBeforeApplyEndsTheRunAsAUserCancel()
         {
             Harness run = new Harness(LaunchAction.Install, Display.Full, "").Start();

@@ -50,6 +50,8 @@ namespace EvteTo.Agent.Tests
                 { "UserUILanguageID", 1033L },
                 { "BuildNumber", "2201" },
                 { "HAIArchitecture", "x64" },
+                // as Burn sets it on 64-bit Windows, with its trailing backslash
+                { "ProgramFiles6432Folder", @"C:\Program Files\" },
             });
             Ba = (AgentBA)Engine.Application;
         }

@@ -38,8 +38,11 @@ namespace EvteTo.Agent.Tests
                 Assert.Equal("1", variables["VDM_SKIP_BROKER_REGISTRATION"]);
                 Assert.Equal("22443", variables["BLAST_UDP_STARTING_PORT"]);
                 Assert.Equal("a b", variables["CUSTOM_PROP"]);
-                Assert.Equal(Harness.Model.GetDefaultInstallPath() + "\\Horizon Agent", variables["VIEW_INSTALLDIR"]);
-                Assert.Equal(Harness.Model.GetDefaultInstallPath() + "\\App Volumes Agent", variables["AV_INSTALLDIR"]);
+                Assert.Equal(@"C:\Program Files\EvteTo\Horizon Agents", variables["HAI_CORE_INSTALLDIR"]);
+                Assert.Equal(@"C:\Program Files\EvteTo\Horizon Agents\Horizon Agent", variables["VIEW_INSTALLDIR"]);
+                Assert.Equal(@"C:\Program Files\EvteTo\Horizon Agents\App Volumes Agent", variables["AV_INSTALLDIR"]);
+                // joined by Path.Combine, with the separator of the platform it runs on
+                Assert.Equal(Path.Combine(@"C:\Program Files\EvteTo\Horizon Agents", "User Environment Manager"), variables["DEM_INSTALLDIR"]);
 
                 // IGNORE_PENDING_REBOOTS, set as an MSI variable, is what AgentBA reads back
                 Assert.True(run.Invoke<bool>("IgnorePendingReboots"));

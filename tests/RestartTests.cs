@@ -25,7 +25,7 @@ namespace EvteTo.Agent.Tests
         }
 
         [Fact]
-        public void FinishAndRestartRestartsThroughTheShutdownHandler()
+        public void RestartChosenAtThePromptRestartsThroughTheShutdownHandler()
         {
             string rebootKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + "{6B3F1D2E-7C4A-4E8B-9F10-2A3B4C5D6E7F}.RebootRequired";
             Harness.WriteLocalMachine(rebootKey, "Pending", 1);
@@ -33,7 +33,8 @@ namespace EvteTo.Agent.Tests
             Assert.Equal(InstallViewModel.InstallState.FinishRestart, Harness.ViewModel.State);
             Assert.True(Harness.ViewModel.RestartEnabled);
 
-            Harness.ViewModel.PromptForRestartCommand.Execute(null);
+            // the finish page's restart link prompts (a window, not on Mono); restart answers this
+            Harness.ViewModel.RebootPromptRebootCommand.Execute(null);
             Assert.True(Harness.RunEnded);
             Quit(run);
 

@@ -3,9 +3,11 @@ using EvteTo.Agent.ViewModels;
 namespace EvteTo.Agent.Commands
 {
     /// <summary>
-    /// Every Cancel button and the window's Closed event. During apply it turns the run to
-    /// Cancelled, which the engine callbacks answer with Cancel so the engine rolls back; before
-    /// apply it ends the run as a user cancel; after it, it only ends the run.
+    /// Every Cancel button and the window's Closed event, which passes the window. During apply it
+    /// turns the run to Cancelled, which the engine callbacks answer with Cancel so the engine
+    /// rolls back; once the window is closed, no failure page is left to exit from, so the run
+    /// ends when the rollback completes. Before apply it ends the run as a user cancel; after it,
+    /// it only ends the run.
     /// </summary>
     public class ExecuteCancelCommand : AgentCommand
     {
@@ -21,6 +23,10 @@ namespace EvteTo.Agent.Commands
                     case InstallViewModel.InstallState.Applying:
                     case InstallViewModel.InstallState.Cancelled:
                         viewModel.State = InstallViewModel.InstallState.Cancelled;
+                        if (parameter != null)
+                        {
+                            AgentBA.Model.Bootstrapper.ApplyComplete += (sender, e) => EndRun();
+                        }
                         return;
 
                     case InstallViewModel.InstallState.Finish:

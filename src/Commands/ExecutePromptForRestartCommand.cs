@@ -1,12 +1,16 @@
+using EvteTo.Agent.Views;
+
 namespace EvteTo.Agent.Commands
 {
     /// <summary>
-    /// Ends the run with the restart that the finish page offers.
+    /// The finish page's restart link: asks whether to restart now, and the answer ends the run
+    /// with or without the restart (see RebootPromptWindow).
     /// </summary>
-    public class ExecutePromptForRestartCommand : EndRunCommand
+    public class ExecutePromptForRestartCommand : AgentCommand
     {
-        public ExecutePromptForRestartCommand() : base(true)
+        public override void Execute(object parameter)
         {
+            new RebootPromptWindow().ShowDialog();
         }
     }
 }

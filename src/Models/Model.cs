@@ -119,11 +119,13 @@ namespace EvteTo.Models
 
         /// <summary>
         /// The folder that holds each package's own install folder, for example
-        /// "C:\Program Files\EvteTo\Horizon Agents" above "...\Horizon Agents\Horizon Agent".
+        /// "C:\Program Files\EvteTo\Horizon Agents" above "...\Horizon Agents\Horizon Agent". It is
+        /// under Burn's ProgramFiles6432Folder (with its trailing backslash), the 64-bit Program
+        /// Files on 64-bit Windows, which a 32-bit process doesn't get from Environment.
         /// </summary>
         public string GetDefaultInstallPath()
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "EvteTo", "Horizon Agents");
+            return GetBurnVariable("ProgramFiles6432Folder") + @"EvteTo\Horizon Agents";
         }
 
         public void SetWindowHandle(Window window)

@@ -102,14 +102,17 @@ namespace EvteTo.Agent.Views
         }
 
         /// <summary>
-        /// Shows the page named after AgentUIInstallState and hides the others.
+        /// Shows the page named after AgentUIInstallState and hides the others. Without the full
+        /// UI (/passive) the run was planned at the start, and only its progress is shown.
         /// </summary>
         private void ShowCurrentPage()
         {
+            InstallViewModel.UIInstallState shown = (AgentBA.Model.Command.Display == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Display.Full)
+                ? AgentBA.InstallViewModel.AgentUIInstallState : InstallViewModel.UIInstallState.PROGRESS;
             foreach (InstallViewModel.UIInstallState page in Enum.GetValues(typeof(InstallViewModel.UIInstallState)))
             {
                 ((UIElement)FindName("page_" + page)).Visibility =
-                    (page == AgentBA.InstallViewModel.AgentUIInstallState) ? Visibility.Visible : Visibility.Collapsed;
+                    (page == shown) ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
