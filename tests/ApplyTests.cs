@@ -25,17 +25,26 @@ namespace EvteTo.Agent.Tests
             Assert.True(Harness.RunEnded);
         }
 
-        [Fact]
-        public void CancelDuringApplyRollsBack()
+        /// <summary>
+        /// A wizard run whose Cancel command runs, with this parameter, as the core package begins.
+        /// </summary>
+        private static Harness CancelledAsTheCoreBegins(object parameter)
         {
             Harness run = new Harness(LaunchAction.Install, Display.Full, "").Start();
             run.Ba.ExecutePackageBegin += (sender, e) =>
             {
                 if (e.PackageId == "HAI_Core" && e.ShouldExecute)
                 {
-                    Harness.ViewModel.CancelCommand.Execute(null);
+                    Harness.ViewModel.CancelCommand.Execute(parameter);
                 }
             };
+            return run;
+        }
+
+        [Fact]
+        public void CancelDuringApplyRollsBack()
+        {
+            Harness run = CancelledAsTheCoreBegins(null);
 
             Harness.ViewModel.InstallCommand.Execute(null);
 
@@ -51,16 +60,9 @@ namespace EvteTo.Agent.Tests
         [Fact]
         public void ClosingTheWindowDuringApplyEndsTheRunOnceRolledBack()
         {
-            Harness run = new Harness(LaunchAction.Install, Display.Full, "").Start();
+            // MainWindow_Closed hands in the closed window, which Mono can't create
+            Harness run = CancelledAsTheCoreBegins(new object());
             bool endedBeforeRollbackCompleted = true;
-            run.Ba.ExecutePackageBegin += (sender, e) =>
-            {
-                if (e.PackageId == "HAI_Core" && e.ShouldExecute)
-                {
-                    // MainWindow_Closed hands in the closed window, which Mono can't create
-                    Harness.ViewModel.CancelCommand.Execute(new object());
-                }
-            };
             run.Ba.ExecuteComplete += (sender, e) => endedBeforeRollbackCompleted = Harness.RunEnded;
 
             Harness.ViewModel.InstallCommand.Execute(null);
