@@ -35,7 +35,7 @@ namespace EvteTo.Agent
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool b = (value is Visibility) && (((Visibility)value) == Visibility.Visible);
+            bool b = (value is Visibility) && (((Visibility)value) != Visibility.Visible);
             if ((parameter != null) && System.Convert.ToBoolean(parameter))
             {
                 b = !b;

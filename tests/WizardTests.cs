@@ -49,13 +49,15 @@ namespace EvteTo.Agent.Tests
             Assert.Equal(InstallViewModel.InstallState.Finish, Harness.ViewModel.State);
         }
 
-        [Fact]
-        public void BrokerPageIsShownForAnOnPremisesDeploymentAndItsTextLeavesThePasswordOut()
+        [Theory]
+        [InlineData("Horizon7Desktop")]
+        [InlineData("Horizon7RDSH")]
+        public void BrokerPageIsShownForAnOnPremisesDeploymentAndItsTextLeavesThePasswordOut(string deploymentMode)
         {
             new Harness(LaunchAction.Install, Display.Full, "").Start();
             InstallViewModel viewModel = Harness.ViewModel;
 
-            viewModel.SetupDeploymentOptionsCommand.Execute("Horizon7Desktop");
+            viewModel.SetupDeploymentOptionsCommand.Execute(deploymentMode);
             viewModel.NextDialogCommand.Execute(null);
             Assert.Equal(Page.BROKER_REGISTRATION, viewModel.AgentUIInstallState);
             viewModel.BrokerServerName = "broker.example.test";

@@ -142,20 +142,22 @@ namespace EvteTo.Agent.Utilities
             }
         }
 
-        /// <summary>
-        /// The controller is not closed when the handle check throws.
-        /// </summary>
         public static ServiceControllerStatus GetStatus(string serviceName)
         {
             ServiceController sc = new ServiceController(serviceName);
-            if (sc.ServiceHandle.IsInvalid)
+            try
             {
-                throw new Exception("Failed to get valid service controller.");
-            }
+                if (sc.ServiceHandle.IsInvalid)
+                {
+                    throw new Exception("Failed to get valid service controller.");
+                }
 
-            ServiceControllerStatus status = sc.Status;
-            sc.Close();
-            return status;
+                return sc.Status;
+            }
+            finally
+            {
+                sc.Close();
+            }
         }
 
         public static void SetStatus(string serviceName, ServiceControllerStatus serviceRunningStatus)
@@ -164,6 +166,7 @@ namespace EvteTo.Agent.Utilities
 
             if (sc.ServiceHandle.IsInvalid)
             {
+                sc.Close();
                 throw new Exception("Failed to get valid service controller.");
             }
 
@@ -222,7 +225,7 @@ namespace EvteTo.Agent.Utilities
                         LogUtil.Log(string.Format("WARNING: Invalid Service status - {0}.", serviceRunningStatus));
                     break;
             }
-
+            sc.Close();
         }
        
         /// <summary>

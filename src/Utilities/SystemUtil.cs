@@ -208,9 +208,7 @@ namespace  EvteTo.Agent.Utilities
                 return false;
             }
 
-            // Minor >= 1 also matches later 6.x releases, so this is true for any non-server 6.1
-            // or higher within major version 6.
-            return (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor >= 1);
+            return (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1);
         }
 
         /// <summary>
@@ -288,6 +286,8 @@ namespace  EvteTo.Agent.Utilities
                         WTSUtil.WTSQuerySessionInformationW(IntPtr.Zero, info.SessionID, WTSUtil.WTS_INFO_CLASS.WTSDomainName, out pDomainName, out bytesReturned);
                         string userName = Marshal.PtrToStringUni(pUserName);
                         string domainName = Marshal.PtrToStringUni(pDomainName);
+                        WTSUtil.WTSFreeMemory(pUserName);
+                        WTSUtil.WTSFreeMemory(pDomainName);
 
                         if (!string.IsNullOrEmpty(domainName) && !string.IsNullOrEmpty(userName))
                         {  
@@ -330,21 +330,23 @@ namespace  EvteTo.Agent.Utilities
         {
             try
             {
-                // Returns false when the key is missing; the opened key is not disposed here.
-                RegistryKey volatileEnvKey = root.OpenSubKey(key);
-                if (volatileEnvKey == null)
+                // Returns false when the key is missing.
+                using (RegistryKey volatileEnvKey = root.OpenSubKey(key))
                 {
-                    return false;
-                }
-
-                string[] names = volatileEnvKey.GetValueNames();
-
-                foreach (string name in names)
-                {
-                    // The match is case-sensitive and uses the current culture.
-                    if (name.StartsWith("ViewClient_"))
+                    if (volatileEnvKey == null)
                     {
-                        return true;
+                        return false;
+                    }
+
+                    string[] names = volatileEnvKey.GetValueNames();
+
+                    foreach (string name in names)
+                    {
+                        // The match is case-sensitive and uses the current culture.
+                        if (name.StartsWith("ViewClient_"))
+                        {
+                            return true;
+                        }
                     }
                 }
             }
@@ -376,7 +378,9 @@ namespace  EvteTo.Agent.Utilities
                 {
                     try
                     {
-                        string[] runonceValueNames = RegistryUtil.GetRegistryKey(regkey, false, RegistryHive.LocalMachine).GetValueNames();
+                        RegistryKey runonceKey = RegistryUtil.GetRegistryKey(regkey, false, RegistryHive.LocalMachine);
+                        string[] runonceValueNames = runonceKey.GetValueNames();
+                        runonceKey.Close();
                         foreach (string runonceValueName in runonceValueNames)
                         {
                             // Any non-null value under either key marks a reboot as pending; one

@@ -757,6 +757,7 @@ namespace EvteTo.Agent.ViewModels
 
       public void SetupRDSHDesktopFeatures()
       {
+         IsHorizonCloudDeployment = false;
          IPProtocolSelected = IPProtocol.IPv4;
          DisplayIPProtocolOption = true;
 
@@ -1092,7 +1093,7 @@ namespace EvteTo.Agent.ViewModels
                LogUtil.Log("Setting the AV Agent msi to 'uninstall'");
                this.InstallAV = false;
             }
-            else if (Enum.TryParse(featureToRemove, out adaptedEnum))
+            else if (Enum.TryParse(featureToRemove, true, out adaptedEnum))
             {
                LogUtil.Log("Setting " + adaptedEnum.ToString() + " to 'uninstall'");
                UHAFeatures[adaptedEnum].Selected = false;

@@ -356,6 +356,7 @@ namespace EvteTo.Agent.Views
             }
             catch (Exception ex)
             {
+                s.Close();
                 ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException + "");
                 LogUtil.Log(String.Format("WARNING: {0}", ex));
                 BrokerServername.BorderBrush = errorBorderBrush;
@@ -382,6 +383,7 @@ namespace EvteTo.Agent.Views
                 }
                 catch (Exception ex)
                 {
+                    s.Close();
                     ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException + "");
                     LogUtil.Log(String.Format("WARNING: {0}", ex));
                     BrokerServername.BorderBrush = errorBorderBrush;
@@ -390,14 +392,15 @@ namespace EvteTo.Agent.Views
             }
             s.Close();
 
-
+            DirectoryEntry ldapConnection = null;
+            DirectoryEntry newChild = null;
             try
             {
 
                 // The directory path is built from the resolved address rather than the typed
                 // name, so the permission probe below reaches the same host and address family
                 // that passed the port checks.
-                DirectoryEntry ldapConnection = new DirectoryEntry("LDAP://" + connectionEndpoint.ToString() + "/OU=Servers,dc=vdi,dc=evteto,dc=int");
+                ldapConnection = new DirectoryEntry("LDAP://" + connectionEndpoint.ToString() + "/OU=Servers,dc=vdi,dc=evteto,dc=int");
 
                 if (!AgentBA.InstallViewModel.AuthenticateAsUser)
                 {
@@ -411,7 +414,7 @@ namespace EvteTo.Agent.Views
                 // Adding, committing and then removing a child proves that the given identity may
                 // write to this container. Any failure along the way surfaces as a COMException
                 // and is reported as an LDAP update error.
-                DirectoryEntry newChild = ldapConnection.Children.Add(uniqueId, "pae-PM");
+                newChild = ldapConnection.Children.Add(uniqueId, "pae-PM");
                 newChild.Properties["cn"].Add(clientName);
                 newChild.Properties["objectClass"].Add("pae-PM");
                 newChild.Properties["ipHostNumber"].Add("localhost");
@@ -440,6 +443,8 @@ namespace EvteTo.Agent.Views
             }
             catch (COMException ex)
             {
+                newChild?.Dispose();
+                ldapConnection?.Dispose();
                 ViewUtilities.ShowWarningMessage(String.Format(Properties.Resources.Error_LDAPUpdateException, BrokerServername.Text));
                 LogUtil.Log("WARNING: " + ex.Message);
 
