@@ -7,9 +7,6 @@ namespace EvteTo.Agent.Utilities
     {
 
         public const uint SERVICE_MANAGER_CONNECT = 0x00000001;
-        /// <summary>
-        /// Also used as the access mask for OpenSCManager, where 1 means connect.
-        /// </summary>
         public const uint SERVICE_QUERY_CONFIG = 0x00000001;
         public const uint SERVICE_CHANGE_CONFIG = 0x00000002;
         public const uint SERVICE_NO_CHANGE = 0xFFFFFFFF;

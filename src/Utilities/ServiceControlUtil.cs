@@ -20,7 +20,7 @@ namespace EvteTo.Agent.Utilities
         {
             // Open the SC Manager
             IntPtr scm = NativeServiceControlHelper.OpenSCManager(null, null,
-                NativeServiceControlHelper.SERVICE_QUERY_CONFIG);
+                NativeServiceControlHelper.SERVICE_MANAGER_CONNECT);
             if (IntPtr.Zero == scm)
             {
                 LogUtil.Log("OpenSCManager failed - " + GetLastError());
@@ -79,11 +79,11 @@ namespace EvteTo.Agent.Utilities
                 throw new Exception("Unable to query startmode.");
             }
 
-            NativeServiceControlHelper.QUERY_SERVICE_CONFIG obj = new NativeServiceControlHelper.QUERY_SERVICE_CONFIG();
+            NativeServiceControlHelper.QUERY_SERVICE_CONFIG serviceConfig = new NativeServiceControlHelper.QUERY_SERVICE_CONFIG();
             // Native start type values map directly onto ServiceStartMode, for example 2 is
             // Automatic and 4 is Disabled.
-            Marshal.PtrToStructure(buffer, obj);
-            uint state = obj.dwStartType;
+            Marshal.PtrToStructure(buffer, serviceConfig);
+            uint state = serviceConfig.dwStartType;
 
             Marshal.FreeHGlobal(buffer);
 
@@ -101,7 +101,7 @@ namespace EvteTo.Agent.Utilities
         {
             // Open the SC Manager
             IntPtr scm = NativeServiceControlHelper.OpenSCManager(null, null,
-                NativeServiceControlHelper.SERVICE_QUERY_CONFIG);
+                NativeServiceControlHelper.SERVICE_MANAGER_CONNECT);
             if (IntPtr.Zero == scm)
             {
                 LogUtil.Log("OpenSCManager failed - " + GetLastError());
