@@ -67,11 +67,11 @@ namespace EvteTo.Agent.Utilities
         public static bool InstallUpdatetoolMSI()
         {
             string msiPath = AppDomain.CurrentDomain.BaseDirectory + "evteto-horizon-updatetool.msi";
-            string help = "Updatetool";
+            string productName = "Updatetool";
             string options = "ADDLOCAL=ALL";
-            string featureToCheck = help;
+            string logName = productName;
 
-            return InstallUtil.InstallMsi(msiPath, help, options, featureToCheck);
+            return InstallUtil.InstallMsi(msiPath, productName, options, logName);
         }
 
         /// <summary>
