@@ -477,10 +477,10 @@ namespace EvteTo.Agent.Views
 
             try
             {
-                IPAddress mask = IPAddress.Parse("224.0.0.0");
-                IPAddress subnet = IPAddress.Parse("240.0.0.0");
+                IPAddress multicastNetwork = IPAddress.Parse("224.0.0.0");
+                IPAddress multicastMask = IPAddress.Parse("240.0.0.0");
 
-                return mask.Equals(GetNetworkAddress(ip, subnet));
+                return multicastNetwork.Equals(GetNetworkAddress(ip, multicastMask));
             }
             catch (Exception ex)
             {
@@ -493,21 +493,21 @@ namespace EvteTo.Agent.Views
 
         public IPAddress GetNetworkAddress(IPAddress address, IPAddress subnetMask)
         {
-            byte[] ipAdressBytes = address.GetAddressBytes();
+            byte[] ipAddressBytes = address.GetAddressBytes();
             byte[] subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            if (ipAdressBytes.Length != subnetMaskBytes.Length)
+            if (ipAddressBytes.Length != subnetMaskBytes.Length)
             {
                 throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
             }
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            byte[] networkAddress = new byte[ipAddressBytes.Length];
+            for (int i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                networkAddress[i] = (byte)(ipAddressBytes[i] & (subnetMaskBytes[i]));
             }
 
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         private void BrokerServername_Default_GotFocus(object sender, RoutedEventArgs e)
