@@ -163,7 +163,7 @@ namespace EvteTo.Agent.Views
 
         private void Browse(object sender, RoutedEventArgs e)
         {
-            string fieldName = ((System.Windows.Controls.Button)sender).Tag.ToString();
+            string fieldName = ((Button)sender).Tag.ToString();
             TextBox textBox = (TextBox)this.FindName(fieldName);
             var dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.Description = Properties.Resources.BrowseFolderDescription;
@@ -180,9 +180,9 @@ namespace EvteTo.Agent.Views
         /// Enter in any broker field submits the form like the Next button. Marking the key as
         /// handled keeps it from reaching the focused control.
         /// </summary>
-        private void BrokerRegistrationEnterClicked(object sender, System.Windows.Input.KeyEventArgs e)
+        private void BrokerRegistrationEnterClicked(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == Key.Return)
             {
                 ConnectToBroker(sender, e);
                 e.Handled = true;
@@ -209,7 +209,7 @@ namespace EvteTo.Agent.Views
             {
                 char c = data[i];
                 LogUtil.Log("Character: " + c);
-                if ((int)c > 127)
+                if (c > 127)
                 {
                     ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerNameInvalid);
                     AVAManagerIP_Default.BorderBrush = errorBorderBrush;
@@ -266,7 +266,7 @@ namespace EvteTo.Agent.Views
             IPHostEntry ipHostEntry;
             try
             {
-                ipHostEntry = System.Net.Dns.GetHostEntry(BrokerServername.Text);
+                ipHostEntry = Dns.GetHostEntry(BrokerServername.Text);
             }
             catch (ArgumentNullException)
             {
@@ -357,7 +357,7 @@ namespace EvteTo.Agent.Views
             catch (Exception ex)
             {
                 s.Close();
-                ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException + "");
+                ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException);
                 LogUtil.Log(String.Format("WARNING: {0}", ex));
                 BrokerServername.BorderBrush = errorBorderBrush;
                 return;
@@ -384,7 +384,7 @@ namespace EvteTo.Agent.Views
                 catch (Exception ex)
                 {
                     s.Close();
-                    ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException + "");
+                    ViewUtilities.ShowWarningMessage(Properties.Resources.Error_ServerConnectionException);
                     LogUtil.Log(String.Format("WARNING: {0}", ex));
                     BrokerServername.BorderBrush = errorBorderBrush;
                     return;
@@ -504,7 +504,7 @@ namespace EvteTo.Agent.Views
             byte[] networkAddress = new byte[ipAddressBytes.Length];
             for (int i = 0; i < networkAddress.Length; i++)
             {
-                networkAddress[i] = (byte)(ipAddressBytes[i] & (subnetMaskBytes[i]));
+                networkAddress[i] = (byte)(ipAddressBytes[i] & subnetMaskBytes[i]);
             }
 
             return new IPAddress(networkAddress);
@@ -591,9 +591,9 @@ namespace EvteTo.Agent.Views
             {
                 // The path is quoted so that a base directory containing spaces is passed as a
                 // single argument.
-                System.Diagnostics.Process.Start("wordpad", "\"" + eulaPath + "\"");
+                Process.Start("wordpad", "\"" + eulaPath + "\"");
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -605,9 +605,9 @@ namespace EvteTo.Agent.Views
         {
             try
             {
-                System.Diagnostics.Process.Start(eulaPath);
+                Process.Start(eulaPath);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
