@@ -1458,7 +1458,7 @@ namespace EvteTo.Agent.ViewModels
                Upgrade = true;
                // The related bundle id is remembered here so that Bootstrapper_PlanRelatedBundle
                // can match it later and plan the old bundle as Absent.
-               this.relatedBundleId = e.ProductCode;    //To check the state during Bootstrapper_PlanRelatedBundle()
+               this.relatedBundleId = e.ProductCode;
             }
             else
             {
@@ -2011,10 +2011,9 @@ namespace EvteTo.Agent.ViewModels
             RegistryUtil.WriteRegistryValue32("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + AgentBA.Model.WixBundleProviderKey, "DisplayVersion", Version + "." + AgentBA.Model.BuildNumber, RegistryHive.LocalMachine);
 
             //disable vmlogon monitor service
-            String value1 = RegistryUtil.ReadRegistryValue(@"SYSTEM\CurrentControlSet\Services\vmlm", "Start", RegistryHive.LocalMachine);
-            // The service is disabled only when its Start value exists. A value of 4 means the
-            // service is disabled.
-            if (!String.IsNullOrEmpty(value1) && RegistryUtil.WriteRegistryValue(@"SYSTEM\CurrentControlSet\Services\vmlm", "Start", 4 /*SERVICE_DISABLED*/, RegistryHive.LocalMachine))
+            String logonMonitorStart = RegistryUtil.ReadRegistryValue(@"SYSTEM\CurrentControlSet\Services\vmlm", "Start", RegistryHive.LocalMachine);
+            // The service is disabled only when its Start value exists.
+            if (!String.IsNullOrEmpty(logonMonitorStart) && RegistryUtil.WriteRegistryValue(@"SYSTEM\CurrentControlSet\Services\vmlm", "Start", (int)ServiceStartMode.Disabled, RegistryHive.LocalMachine))
             {
                LogUtil.Log("EvteTo Horizon View Logon Monitor (VMLM) service disabled.");
             }
