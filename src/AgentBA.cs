@@ -502,14 +502,14 @@ namespace EvteTo.Agent
                         }
                         else
                         {
-                            fileInfo.CopyTo(Path.Combine(logFolder, fileInfo.Name));
+                            fileInfo.CopyTo(targetLogFileName);
                         }                        
                     }
 
                     // copy installer logs to the log folder
                     string installerLogs = "vminst.log";
                     FileInfo installerLog = null;
-                    string tempPath = System.IO.Path.GetTempPath();
+                    string tempPath = Path.GetTempPath();
                     if (File.Exists(Path.Combine(tempPath, installerLogs)))
                     {
                         installerLog = new FileInfo(Path.Combine(tempPath, installerLogs));
@@ -521,7 +521,7 @@ namespace EvteTo.Agent
                         {
                             tempPath = tempPath.Substring(0, tempPath.LastIndexOf('\\'));
                         }
-                        tempPath = System.IO.Directory.GetParent(tempPath).FullName;
+                        tempPath = Directory.GetParent(tempPath).FullName;
                         if (File.Exists(Path.Combine(tempPath, installerLogs)))
                         {
                             installerLog = new FileInfo(Path.Combine(tempPath, installerLogs));
